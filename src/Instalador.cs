@@ -52,8 +52,8 @@ namespace ValtaVo
                 // Overwrite is true so installing again over an earlier copy replaces the
                 // executable.
                 File.Copy(Application.ExecutablePath, Program.ExeInstalado, true);
-                // When the origin equals that fixed address, no configuration is written here.
-                if (cfg.Origen != "https://ventas.example") cfg.Guardar();   // conserva la URL elegida
+                // When the origin is the default one, no configuration is written here.
+                if (cfg.Origen != Config.OrigenPorOmision) cfg.Guardar();   // conserva la URL elegida
                 // A desktop shortcut failure aborts through the outer catch, while a Start menu
                 // failure below is only logged.
                 CrearAcceso(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "VALTAVO.lnk"));

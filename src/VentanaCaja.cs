@@ -440,7 +440,7 @@ namespace ValtaVo
             // under 100 px wide.
             if (web.CoreWebView2 == null || WindowState == FormWindowState.Minimized || ClientSize.Width < 100) return;
             // Converts device pixels to logical ones: 144 DPI gives a factor of 1.5.
-            double pul = DeviceDpi / 96.0;
+            double pul; using (Graphics g = CreateGraphics()) pul = g.DpiX / 96.0;   // DeviceDpi no existe en Mono
             double logW = ClientSize.Width / pul, logH = ClientSize.Height / pul;
             // The smaller fit wins, clamped to 0.8–1.6. For example, 1366×768 at 96 DPI gives
             // min(0.854, 0.853) = 0.853; 1920×1080 at 144 DPI is 1280×720 logical, which gives
