@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -140,18 +141,30 @@ namespace ValtaVo.Pruebas
         public VentanaCaja Ventana;
         readonly Renglones pagina = new Renglones();
         readonly BlockingCollection<string> respuestas = new BlockingCollection<string>();
-        readonly Thread hilo;
+
+        // Un solo hilo de ventanas para todas las pruebas: Mono manda las continuaciones de async
+        // al primer hilo de Windows Forms que hubo, así que ese hilo no debe terminar.
+        static readonly Control hilo = Hilo();
+
+        static Control Hilo()
+        {
+            Control c = null;
+            var listo = new ManualResetEventSlim();
+            var t = new Thread(() => { c = new Control(); c.CreateControl(); listo.Set(); Application.Run(); }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            listo.Wait();
+            return c;
+        }
 
         public Caja(string origen)
         {
             CoreWebView2Environment.Entrada = pagina;
             CoreWebView2Environment.Salida = new Salida(respuestas);
             Config cfg = Config.Leer(new[] { "--url=" + origen });
-            hilo = new Thread(() => { Ventana = new VentanaCaja(cfg); Application.Run(Ventana); }) { IsBackground = true };
-            hilo.SetApartmentState(ApartmentState.STA);
-            hilo.Start();
+            hilo.Invoke(new Action(() => { Ventana = new VentanaCaja(cfg); Ventana.Show(); }));
             // Hasta que se carga la primera página, la caja aún no escucha a la página.
-            Assert.True(Prueba.Esperar(() => Ventana != null && Ventana.IsHandleCreated && En(() => Ventana.Text) != "VALTAVO"), "la caja no cargó nada");
+            Assert.True(Prueba.Esperar(() => En(() => Ventana.Text) != "VALTAVO"), "la caja no cargó nada\n" + Prueba.Bitacora);
         }
 
         public T En<T>(Func<T> f) => (T)Ventana.Invoke(f);
@@ -183,8 +196,11 @@ namespace ValtaVo.Pruebas
         public void Dispose()
         {
             pagina.Lineas.CompleteAdding();
-            try { En(() => Application.ExitThread()); } catch { }
-            hilo.Join(10000);
+            hilo.Invoke(new Action(() =>
+            {
+                typeof(VentanaCaja).GetField("saliendo", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Ventana, true);
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
+            }));
         }
 
         sealed class Renglones : TextReader

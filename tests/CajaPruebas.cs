@@ -23,7 +23,7 @@ namespace ValtaVo.Pruebas
                 Assert.Null(caja.Respuesta("bascula")["bascula"]);
                 // La bienvenida se cierra sola y la caja sale a pantalla completa.
                 Assert.True(Esperar(() => caja.En(() => Application.OpenForms.OfType<Bienvenida>().Count() == 0
-                    && caja.Ventana.Left > -32000 && caja.Ventana.WindowState == FormWindowState.Maximized), 12000));
+                    && caja.Ventana.Bounds == Screen.PrimaryScreen.Bounds), 12000), caja.En(() => caja.Ventana.WindowState + " " + caja.Ventana.Bounds));
                 Assert.DoesNotContain("ERROR", Bitacora);
             }
         }
@@ -128,7 +128,7 @@ namespace ValtaVo.Pruebas
                 Assert.Equal(1.6, Zoom(2600, 1500), 3);
 
                 caja.Decir("{\"tipo\":\"minimizar\"}");
-                Assert.True(Esperar(() => caja.En(() => caja.Ventana.WindowState) == FormWindowState.Minimized));
+                Assert.True(Esperar(() => caja.En(() => caja.Ventana.WindowState) == FormWindowState.Minimized), caja.En(() => caja.Ventana.WindowState + " " + caja.Ventana.Bounds));
             }
         }
 
