@@ -22,7 +22,7 @@ namespace ValtaVo.Pruebas
     public abstract class Prueba
     {
         public static readonly string Carpeta = Path.Combine(Path.GetTempPath(), "valtavo-pruebas-" + Process.GetCurrentProcess().Id);
-        public static readonly string Raiz = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Prueba).Assembly.Location), "..", "..", "..", ".."));
+        public static readonly string Raiz = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(new Uri(typeof(Prueba).Assembly.CodeBase).LocalPath), "..", "..", "..", ".."));
 
         static Prueba() { Environment.SetEnvironmentVariable("VALTAVO_CARPETA", Carpeta); }
 
