@@ -133,7 +133,7 @@ namespace ValtaVo.Pruebas
     }
 
     /// <summary>
-    /// La caja como la abre el programa (Config.Leer con --url= y Application.Run de VentanaCaja), en su propio hilo.
+    /// La caja como la abre el programa (Config.Leer con --url= y VentanaCaja), en el hilo de ventanas de las pruebas.
     /// Hace de página por el suplente del motor: le dice renglones y lee lo que la caja le manda.
     /// </summary>
     internal sealed class Caja : IDisposable

@@ -18,20 +18,17 @@ namespace ValtaVo.Pruebas
                 { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
             p.EnvironmentVariables["LD_PRELOAD"] = lineas;
             using (var caja = Process.Start(p))
+            using (new Proceso(caja))
             {
-                try
+                caja.StandardInput.WriteLine("{\"tipo\":\"peso?\",\"id\":5}");
+                caja.StandardInput.Flush();
+                string l;
+                while ((l = caja.StandardOutput.ReadLine()) != null)
                 {
-                    caja.StandardInput.WriteLine("{\"tipo\":\"peso?\",\"id\":5}");
-                    caja.StandardInput.Flush();
-                    string l;
-                    while ((l = caja.StandardOutput.ReadLine()) != null)
-                    {
-                        var d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(l);
-                        if ((string)d["tipo"] == "peso") return d;
-                    }
-                    return null;
+                    var d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(l);
+                    if ((string)d["tipo"] == "peso") return d;
                 }
-                finally { caja.Kill(); caja.WaitForExit(5000); }
+                return null;
             }
         }
 
