@@ -8,7 +8,7 @@ namespace ValtaVo
     internal sealed class Bienvenida : Form
     {
         private readonly Label negocio = new Label { AutoSize = false, Width = 440, Height = 34, Font = new Font("Segoe UI", 16f, FontStyle.Bold) };
-        private readonly Label titular = new Label { AutoSize = false, Width = 440, Height = 24 };
+        private readonly Label titular = new Label { AutoSize = false, Width = 440, Height = 40 };
         private readonly Label texto = new Label { AutoSize = false, Width = 440, Height = 44 };
         private readonly Label detalle = new Label { AutoSize = false, Width = 440, Height = 40, ForeColor = Color.DimGray };
         private readonly Label estado = new Label { AutoSize = false, Width = 440, Height = 24, ForeColor = Color.DarkGreen };
