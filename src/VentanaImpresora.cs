@@ -23,7 +23,7 @@ namespace ValtaVo
 
         /// <summary>
         /// Both radio buttons are added directly to the form, so WinForms treats them as one group
-        /// and checking one unchecks the other.
+        /// and, once they are on it, checking one unchecks the other.
         /// </summary>
         private readonly RadioButton porWindows = new RadioButton { Text = "Impresora instalada en Windows (USB)", AutoSize = true, Checked = true };
         private readonly ComboBox lista = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 360 };
@@ -71,9 +71,10 @@ namespace ValtaVo
             ancho.SelectedIndex = actual.Columnas == 42 ? 1 : actual.Columnas == 32 ? 2 : 0;
             cajon.Checked = actual.Cajon;
 
-            // Only "red" switches the radio. This happens before the CheckedChanged handlers
-            // exist, which is why AlternarOrigen is called by hand later.
-            if (actual.Tipo == "red") { porRed.Checked = true; ip.Text = actual.Ip; puerto.Text = actual.Puerto.ToString(); }
+            // Only "red" switches the radio. This happens before the radios have a parent, so
+            // porWindows is unchecked by hand, and before the CheckedChanged handlers exist,
+            // which is why AlternarOrigen is called by hand later.
+            if (actual.Tipo == "red") { porRed.Checked = true; porWindows.Checked = false; ip.Text = actual.Ip; puerto.Text = actual.Puerto.ToString(); }
 
             // Running top edge. Traced: title 14, porWindows 42, list 68, porRed 104, IP row 130,
             // width row 168, drawer 202, status 232, buttons 276.

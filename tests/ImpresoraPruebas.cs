@@ -89,6 +89,13 @@ namespace ValtaVo.Pruebas
                 var d = (System.Collections.Generic.Dictionary<string, object>)caja.Respuesta("impresora")["impresora"];
                 Assert.Equal("red", d["tipo"]);
                 Assert.Equal(impresora.Puerto, DestinoImpresora.Leer().Puerto);
+
+                // Abierto otra vez con la de red guardada, Guardar sin tocar nada la deja igual.
+                caja.Decir("{\"tipo\":\"abrir-impresora\"}");
+                v = caja.Abierta<VentanaImpresora>();
+                caja.En(() => Boton("Guardar").PerformClick());
+                Assert.Equal("red", ((System.Collections.Generic.Dictionary<string, object>)caja.Respuesta("impresora")["impresora"])["tipo"]);
+                Assert.Equal("red", DestinoImpresora.Leer().Tipo);
             }
         }
 
