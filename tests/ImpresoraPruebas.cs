@@ -94,7 +94,8 @@ namespace ValtaVo.Pruebas
                 caja.Decir("{\"tipo\":\"abrir-impresora\"}");
                 v = caja.Abierta<VentanaImpresora>();
                 caja.En(() => Boton("Guardar").PerformClick());
-                Assert.Equal("red", ((System.Collections.Generic.Dictionary<string, object>)caja.Respuesta("impresora")["impresora"])["tipo"]);
+                d = (System.Collections.Generic.Dictionary<string, object>)caja.Respuesta("impresora")["impresora"];
+                Assert.Equal("red", d["tipo"]);
                 Assert.Equal("red", DestinoImpresora.Leer().Tipo);
             }
         }
