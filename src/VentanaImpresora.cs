@@ -83,16 +83,16 @@ namespace ValtaVo
             Bloque(porWindows, 14, 26, ref y);
             Bloque(lista, 34, 36, ref y);
             Bloque(porRed, 14, 26, ref y);
-            var fila2 = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false };
-            fila2.Controls.Add(new Label { Text = "IP", AutoSize = true, Margin = new Padding(0, 6, 4, 0) });
-            fila2.Controls.Add(ip);
-            fila2.Controls.Add(new Label { Text = "Puerto", AutoSize = true, Margin = new Padding(10, 6, 4, 0) });
-            fila2.Controls.Add(puerto);
-            Bloque(fila2, 30, 38, ref y);
-            var fila3 = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false };
-            fila3.Controls.Add(new Label { Text = "Ancho del papel", AutoSize = true, Margin = new Padding(0, 6, 6, 0) });
-            fila3.Controls.Add(ancho);
-            Bloque(fila3, 14, 34, ref y);
+            var filaIp = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false };
+            filaIp.Controls.Add(new Label { Text = "IP", AutoSize = true, Margin = new Padding(0, 6, 4, 0) });
+            filaIp.Controls.Add(ip);
+            filaIp.Controls.Add(new Label { Text = "Puerto", AutoSize = true, Margin = new Padding(10, 6, 4, 0) });
+            filaIp.Controls.Add(puerto);
+            Bloque(filaIp, 30, 38, ref y);
+            var filaAncho = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false };
+            filaAncho.Controls.Add(new Label { Text = "Ancho del papel", AutoSize = true, Margin = new Padding(0, 6, 6, 0) });
+            filaAncho.Controls.Add(ancho);
+            Bloque(filaAncho, 14, 34, ref y);
             Bloque(cajon, 14, 30, ref y);
             Bloque(estado, 14, 44, ref y);
 
