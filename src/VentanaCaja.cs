@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.Linq;
 using System.Management;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -409,7 +408,7 @@ namespace ValtaVo
                 DateTime inicio = Process.GetCurrentProcess().StartTime;
                 using (var buscador = new ManagementObjectSearcher("SELECT ProcessId, CommandLine FROM Win32_Process WHERE Name='msedgewebview2.exe'"))
                 {
-                    foreach (ManagementObject mo in buscador.Get().Cast<ManagementObject>())
+                    foreach (ManagementObject mo in buscador.Get())
                     {
                         // A process whose command line cannot be read becomes "" and is skipped,
                         // as is any process whose command line does not mention this program's
@@ -484,9 +483,8 @@ button.b{background:#e5e7eb;color:#111}</style></head><body><div class='c'><h2>�
             // a print. Malformed JSON, or anything that is not an object, is dropped silently.
             try { d = new JavaScriptSerializer { MaxJsonLength = 8 * 1024 * 1024 }.Deserialize<Dictionary<string, object>>(e.WebMessageAsJson); }
             catch { return; }
-            string tipo;
             // A message without "tipo" gets "" and falls through to no action.
-            tipo = d.TryGetValue("tipo", out object t) ? Convert.ToString(t) : "";
+            string tipo = d.TryGetValue("tipo", out object t) ? Convert.ToString(t) : "";
 
             // El «reintentar» viene de una página que no es nuestra (la del aviso): vale solo para volver al login.
             if (tipo == "reintentar") { web.CoreWebView2.Navigate(cfg.Origen + "/login"); return; }
@@ -782,7 +780,7 @@ button.b{background:#e5e7eb;color:#111}</style></head><body><div class='c'><h2>�
         async Task RevisarActualizacion(bool avisarSiNoHay)
         {
             // A null result means no new version has been prepared.
-            System.Version lista = await Actualizador.PrepararEnSegundoPlano(cfg);
+            Version lista = await Actualizador.PrepararEnSegundoPlano(cfg);
             if (lista != null)
                 Globo($"La versión {lista} de VALTAVO ya está lista: se instala sola la próxima vez que abras la caja.");
             else if (avisarSiNoHay)
