@@ -522,7 +522,7 @@ button.b{background:#e5e7eb;color:#111}</style></head><body><div class='c'><h2>ð
             if (tipo == "cerrar-programa") { if (Confirmar()) { saliendo = true; Close(); } return; }
             if (tipo == "minimizar") { BeginInvoke(new Action(() => WindowState = FormWindowState.Minimized)); return; }
 
-            if (tipo != "imprimir" || !cfg.EsNuestro(e.Source)) return;
+            if (tipo != "imprimir") return;
             // Values that are not strings become null through the "as string" casts.
             string url = d.TryGetValue("url", out object u) ? u as string : null;
             string html = d.TryGetValue("html", out object h) ? h as string : null;
