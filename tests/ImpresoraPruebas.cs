@@ -101,6 +101,23 @@ namespace ValtaVo.Pruebas
         }
 
         [Fact]
+        public void ElTicketHtmlSeImprimeEnSilencioConSuBaseYLoAjenoNo()
+        {
+            using (var origen = new Origen())
+            using (var caja = new Caja(origen.Direccion))
+            {
+                string impresiones = System.IO.Path.Combine(Carpeta, "webview", "impresiones");
+                caja.Decir("{\"tipo\":\"imprimir\",\"url\":\"https://otra.example.mx/ticket\"}");
+                caja.Decir("{\"tipo\":\"imprimir\",\"html\":\"<html><head><style>@page{size:58mm}</style></head><body>Total 10</body></html>\",\"base\":\"" + origen.Direccion + "/ventas\"}");
+                Assert.True(Esperar(() => System.IO.Directory.Exists(impresiones) && System.IO.Directory.GetFiles(impresiones).Length > 0), Bitacora);
+                string ticket = System.IO.File.ReadAllText(System.IO.Directory.GetFiles(impresiones).Single());
+                Assert.Contains("<head><base href=\"" + origen.Direccion + "/ventas\">", ticket);
+                Assert.Contains("Ticket impreso: Succeeded", Bitacora);
+                Assert.DoesNotContain("otra.example.mx", Bitacora);
+            }
+        }
+
+        [Fact]
         public void ElTicketDePruebaVaAlAnchoYAbreElCajonSoloSiSePide()
         {
             string Texto(byte[] b) => System.Text.Encoding.GetEncoding(1252).GetString(b);
