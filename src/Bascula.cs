@@ -119,8 +119,8 @@ namespace ValtaVo
             formato.Items.AddRange(new object[] { "8 bits, sin paridad (8N1)", "7 bits, paridad par (7E1)", "7 bits, paridad impar (7O1)" });
             formato.SelectedIndex = actual.Formato == "7E1" ? 1 : actual.Formato == "7O1" ? 2 : 0;
 
-            foreach (var c in Comandos) comando.Items.Add(c.Item2);
-            comando.SelectedIndex = Math.Max(0, Array.FindIndex(Comandos, c => c.Item1 == actual.Comando));
+            foreach (var c in Comandos) comando.Items.Add(c.Texto);
+            comando.SelectedIndex = Math.Max(0, Array.FindIndex(Comandos, c => c.Comando == actual.Comando));
             gramos.Checked = actual.Gramos;
 
             int y = 14;
@@ -170,11 +170,11 @@ namespace ValtaVo
             Puerto = puerto.SelectedIndex == puerto.Items.Count - 1 ? "" : (string)puerto.SelectedItem,
             Baudios = int.Parse((string)baudios.SelectedItem),
             Formato = formato.SelectedIndex == 1 ? "7E1" : formato.SelectedIndex == 2 ? "7O1" : "8N1",
-            Comando = Comandos[comando.SelectedIndex].Item1,
+            Comando = Comandos[comando.SelectedIndex].Comando,
             Gramos = gramos.Checked,
         };
 
-        static readonly (string, string)[] Comandos =
+        static readonly (string Comando, string Texto)[] Comandos =
         {
             ("P", "Manda «P» (Torrey, Rhino, la mayoría)"),
             ("W", "Manda «W» (CAS, Ohaus…)"),
