@@ -119,7 +119,7 @@ namespace ValtaVo
                     int segundos = Math.Max(1, (int)(hasta - desde).TotalSeconds);
                     var r = Ffmpeg.Correr($"-y -rtsp_transport tcp -timeout 10000000 -i \"{Direccion(c, canal, desde, hasta)}\" -t {segundos} -c copy \"{archivo}\"",
                         (segundos + 60) * 1000);
-                    if (r.Item1 != 0 || !File.Exists(archivo)) throw new IOException("el NVR no dio el video: " + r.Item2);
+                    if (r.Codigo != 0 || !File.Exists(archivo)) throw new IOException("el NVR no dio el video: " + r.Error);
                     Pedir(c, "/video/subir?id=" + Uri.EscapeDataString(id), archivo);
                     Estado = $"video {id} del canal {canal} entregado";
                     Program.Log("Video: " + Estado);
@@ -161,8 +161,8 @@ namespace ValtaVo
             if (Ffmpeg.Buscar() == null) return "✖ Falta ffmpeg: instálalo con «Instalar ffmpeg».";
             DateTime hasta = DateTime.Now.AddMinutes(-1);
             var r = Ffmpeg.Correr($"-rtsp_transport tcp -timeout 5000000 -i \"{Direccion(c, 1, hasta.AddSeconds(-10), hasta)}\" -t 1 -f null -", 10000);
-            return r.Item1 == 0 ? $"✔ El NVR {c.Nvr}:{c.Puerto} contestó y mandó video del canal 1."
-                : $"✖ El NVR {c.Nvr}:{c.Puerto} no dio video: {r.Item2}";
+            return r.Codigo == 0 ? $"✔ El NVR {c.Nvr}:{c.Puerto} contestó y mandó video del canal 1."
+                : $"✖ El NVR {c.Nvr}:{c.Puerto} no dio video: {r.Error}";
         }
     }
 
@@ -189,7 +189,7 @@ namespace ValtaVo
         }
 
         /// <summary>Corre ffmpeg hasta msMax; da su código de salida y su último renglón de error.</summary>
-        public static Tuple<int, string> Correr(string argumentos, int msMax)
+        public static (int Codigo, string Error) Correr(string argumentos, int msMax)
         {
             string f = Buscar() ?? throw new FileNotFoundException("falta ffmpeg");
             var error = new StringBuilder();
@@ -199,12 +199,12 @@ namespace ValtaVo
                 p.ErrorDataReceived += (s, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) lock (error) error.AppendLine(e.Data.Trim()); };
                 p.Start();
                 p.BeginErrorReadLine();
-                if (!p.WaitForExit(msMax)) { try { p.Kill(); } catch { } return Tuple.Create(-1, "no contestó en " + msMax / 1000 + " s"); }
+                if (!p.WaitForExit(msMax)) { try { p.Kill(); } catch { } return (-1, "no contestó en " + msMax / 1000 + " s"); }
                 p.WaitForExit();
                 lock (error)
                 {
                     string ultimo = error.ToString().Trim().Split('\n').Last().Trim();
-                    return Tuple.Create(p.ExitCode, ultimo.Length > 0 ? ultimo : "código " + p.ExitCode);
+                    return (p.ExitCode, ultimo.Length > 0 ? ultimo : "código " + p.ExitCode);
                 }
             }
         }
